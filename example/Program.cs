@@ -21,7 +21,7 @@ namespace Dratalin.Example
 			CreateStringHash hash = new CreateStringHash { Input = args[1] };
 
 			System.Console.WriteLine(System.Convert.ToHexString(encrypted));
-			System.Console.WriteLine(System.Text.Encoding.ASCII.GetString(decrypted));
+			System.Console.WriteLine(System.Text.Encoding.UTF8.GetString(decrypted));
 			System.Console.WriteLine(System.Convert.ToHexString(hash.Hash()));
 			return 0;
 		}

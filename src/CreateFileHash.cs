@@ -84,8 +84,14 @@ namespace Dratalin
 			System.IO.FileStream fsInSource = new System.IO.FileStream(m_FileName, System.IO.FileMode.Open);
 			if (fsInSource == null) return null;
 			byte[] inputdata = new byte[(int)fsInSource.Length];
-			fsInSource.Read(inputdata, 0, (int)fsInSource.Length);
-			fsInSource.Close();
+			try
+			{
+				fsInSource.Read(inputdata, 0, (int)fsInSource.Length);
+			}
+			finally
+			{
+				fsInSource.Close();
+			}
 
 			// Create hash
 			byte[] outputdata = Crypto.CreateHash(m_Password, inputdata, m_Provider, (uint)m_ProviderType);

@@ -76,8 +76,8 @@ namespace Dratalin
 		{
 			if (m_Input == "") return null;
 
-			System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
-			byte[] inputdata = ascii.GetBytes(m_Input);
+			System.Text.UTF8Encoding utf8 = new System.Text.UTF8Encoding();
+			byte[] inputdata = utf8.GetBytes(m_Input);
 
 			// Create hash
 			byte[] outputdata = Crypto.CreateHash(m_Password, inputdata, m_Provider, (uint)m_ProviderType);

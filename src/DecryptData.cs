@@ -104,12 +104,18 @@ namespace Dratalin
 			byte[] outputdata = Crypto.Decrypt(m_Password, m_Data, m_Provider, (uint)m_ProviderType);
 
 			// Save
-			if ((outputdata != null) && m_SaveToFile)
+			if ((outputdata != null) && m_SaveToFile && (m_DestinationFile != ""))
 			{
 				System.IO.FileStream fsInSource = new System.IO.FileStream(m_DestinationFile, System.IO.FileMode.Create);
 				if (fsInSource == null) return outputdata;
-				fsInSource.Write(outputdata,0,outputdata.Length);
-				fsInSource.Close();
+				try
+				{
+					fsInSource.Write(outputdata,0,outputdata.Length);
+				}
+				finally
+				{
+					fsInSource.Close();
+				}
 			}
 
 			return outputdata;

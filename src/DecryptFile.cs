@@ -108,19 +108,31 @@ namespace Dratalin
 			System.IO.FileStream fsInSource = new System.IO.FileStream(m_FileName, System.IO.FileMode.Open);
 			if (fsInSource == null) return null;
 			byte[] inputdata = new byte[(int)fsInSource.Length];
-			fsInSource.Read(inputdata,0,(int)fsInSource.Length);
-			fsInSource.Close();
+			try
+			{
+				fsInSource.Read(inputdata,0,(int)fsInSource.Length);
+			}
+			finally
+			{
+				fsInSource.Close();
+			}
 
 			// Decrypt
 			byte[] outputdata = Crypto.Decrypt(m_Password, inputdata, m_Provider, (uint)m_ProviderType);
 
 			// Save
-			if ((outputdata != null) && m_SaveToFile)
+			if ((outputdata != null) && m_SaveToFile && (m_DestinationFile != ""))
 			{
 				fsInSource = new System.IO.FileStream(m_DestinationFile, System.IO.FileMode.Create);
 				if (fsInSource == null) return outputdata;
-				fsInSource.Write(outputdata,0,outputdata.Length);
-				fsInSource.Close();
+				try
+				{
+					fsInSource.Write(outputdata,0,outputdata.Length);
+				}
+				finally
+				{
+					fsInSource.Close();
+				}
 			}
 
 			return outputdata;

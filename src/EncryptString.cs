@@ -101,17 +101,23 @@ namespace Dratalin
 			if (m_Input == "") return null;
 
 			// Encrypt
-			System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
-			byte[] inputdata = ascii.GetBytes(m_Input);
+			System.Text.UTF8Encoding utf8 = new System.Text.UTF8Encoding();
+			byte[] inputdata = utf8.GetBytes(m_Input);
 			byte[] outputdata = Crypto.Encrypt(m_Password, inputdata, m_Provider, (uint)m_ProviderType);
 
 			// Save
-			if ((outputdata != null) && m_SaveToFile)
+			if ((outputdata != null) && m_SaveToFile && (m_DestinationFile != ""))
 			{
 				System.IO.FileStream fsInSource = new System.IO.FileStream(m_DestinationFile, System.IO.FileMode.Create);
 				if (fsInSource == null) return outputdata;
-				fsInSource.Write(outputdata,0,outputdata.Length);
-				fsInSource.Close();
+				try
+				{
+					fsInSource.Write(outputdata,0,outputdata.Length);
+				}
+				finally
+				{
+					fsInSource.Close();
+				}
 			}
 
 			return outputdata;

@@ -38,6 +38,10 @@ namespace Dratalin.Tests
 			DecryptData decrypt = new DecryptData { Data = encrypted, Password = "secret", DestinationFile = PathOf("text.dec") };
 			Assert.Equal("attack at dawn", System.Text.Encoding.ASCII.GetString(decrypt.Decrypt()));
 			Assert.Equal("attack at dawn", System.IO.File.ReadAllText(PathOf("text.dec")));
+
+			// At their defaults (SaveToFile, no DestinationFile) they still give the result, and keep accented letters
+			byte[] accented = new EncryptString { Input = "café", Password = "secret" }.Encrypt();
+			Assert.Equal("café", System.Text.Encoding.UTF8.GetString(new DecryptData { Data = accented, Password = "secret" }.Decrypt()));
 		}
 
 		[Fact]
@@ -55,6 +59,10 @@ namespace Dratalin.Tests
 			DecryptFile decrypt = new DecryptFile { FileName = PathOf("plain.enc"), Password = "pw", DestinationFile = PathOf("plain.dec") };
 			Assert.Equal(original, decrypt.Decrypt());
 			Assert.Equal(original, System.IO.File.ReadAllBytes(PathOf("plain.dec")));
+
+			// At their defaults (SaveToFile, no DestinationFile) they still give the result
+			Assert.Equal(System.IO.File.ReadAllBytes(PathOf("plain.enc")), new EncryptFile { FileName = PathOf("plain.bin"), Password = "pw" }.Encrypt());
+			Assert.Equal(original, new DecryptFile { FileName = PathOf("plain.enc"), Password = "pw" }.Decrypt());
 		}
 
 		[Fact]
