@@ -291,7 +291,7 @@ namespace Dratalin
 					Failed("CryptHashData");
 
 				// Get the key from the hash
-				if (!CryptoApi.CryptDeriveKey(hProv, CryptoApi.CALG_RC2,hHash, 1, ref hKey))
+				if (!CryptoApi.CryptDeriveKey(hProv, CryptoApi.CALG_RC2,hHash, CryptoApi.CRYPT_EXPORTABLE, ref hKey))
 						Failed("CryptDeriveKey");
 			}
 			finally
