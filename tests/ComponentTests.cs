@@ -23,7 +23,7 @@ namespace Dratalin.Tests
 			return Convert.ToHexString(data).ToLowerInvariant();
 		}
 
-		#region Jobs
+		#region Round trips and hashes
 
 		[Fact]
 		public void EncryptStringThenDecryptDataGivesTheTextBack()
